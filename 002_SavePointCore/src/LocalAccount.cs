@@ -1,0 +1,3 @@
+namespace SavePoint.Core;
+
+public record LocalAccount(string Name, bool Enabled, bool IsAdmin);
