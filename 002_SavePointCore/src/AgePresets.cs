@@ -35,11 +35,11 @@ public static class AgePresets
             Kind: RuleKind.Rest);
 
         return new Settings(
-            QuotaWeekdayMinutes: weekdayMinutes,
-            QuotaWeekendMinutes: weekendMinutes,
-            Enabled: true,
+            WeekdayLimitMinutes: weekdayMinutes,
+            WeekendLimitMinutes: weekendMinutes,
+            ScheduleEnabled: true,
             Rules: new[] { nightRule },
             GameLimits: Array.Empty<GameLimit>(),
-            AutoLockWarnMinutesBefore: 40);
+            MaxGraceMinutes: 40);
     }
 }

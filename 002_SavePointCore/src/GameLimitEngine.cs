@@ -12,7 +12,7 @@ public static class GameLimitEngine
         var timeDecision = ScheduleEngine.Evaluate(s, state, now);
         if (timeDecision.Locked)
         {
-            return new GameDecision(false, GameBlockReason.TimeBlocked, null);
+            return new GameDecision(false, GameBlockReason.DeviceLocked, null);
         }
 
         var today = DateOnly.FromDateTime(now.DateTime);
@@ -34,7 +34,7 @@ public static class GameLimitEngine
         var gameRemainingSec = limitSec - usedForGame;
         if (gameRemainingSec <= 0)
         {
-            return new GameDecision(false, GameBlockReason.GameLimitReached, null);
+            return new GameDecision(false, GameBlockReason.GameDailyLimitUsed, null);
         }
 
         var gameRemaining = TimeSpan.FromSeconds(gameRemainingSec);

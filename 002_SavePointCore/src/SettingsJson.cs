@@ -99,7 +99,7 @@ public static class SettingsJson
 
             var name = TryGetString(el, nameof(TimeRule.Name), out var nameText) && nameText is not null ? nameText : string.Empty;
             var mode = TryGetString(el, nameof(TimeRule.Mode), out var modeText) && Enum.TryParse<RuleMode>(modeText, ignoreCase: true, out var parsedMode) ? parsedMode : RuleMode.Allow;
-            var days = TryGetString(el, nameof(TimeRule.Days), out var daysText) && Enum.TryParse<RuleDays>(daysText, ignoreCase: true, out var parsedDays) ? parsedDays : RuleDays.EveryDay;
+            var days = TryGetString(el, nameof(TimeRule.Days), out var daysText) && Enum.TryParse<RuleDays>(daysText, ignoreCase: true, out var parsedDays) ? parsedDays : RuleDays.All;
             var enabled = !TryGetBool(el, nameof(TimeRule.Enabled), out var parsedEnabled) || parsedEnabled;
             var kind = TryGetString(el, nameof(TimeRule.Kind), out var kindText) && Enum.TryParse<RuleKind>(kindText, ignoreCase: true, out var parsedKind) ? parsedKind : RuleKind.Schedule;
 
