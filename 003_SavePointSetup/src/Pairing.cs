@@ -109,7 +109,7 @@ public static class Pairing
         var tmp = path + ".tmp";
         var json = JsonSerializer.Serialize(token, TokenJsonOptions);
         File.WriteAllText(tmp, json, Encoding.UTF8);
-        File.Move(tmp, path, overwrite: true);
+        if (File.Exists(path)) File.Replace(tmp, path, null); else File.Move(tmp, path);
     }
 
     private static readonly JsonSerializerOptions TokenJsonOptions = new() { WriteIndented = true };
