@@ -43,6 +43,7 @@ public sealed class AgentHub : BackgroundService
 
     private (bool valid, int session) VerifyClient(NamedPipeServerStream pipe)
     {
+        if (!OperatingSystem.IsWindows()) return (_options.SafeMode, 0);
         uint pid;
         if (!GetNamedPipeClientProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out pid))
             return (false, -1);
@@ -74,6 +75,9 @@ public sealed class AgentHub : BackgroundService
 
     private static NamedPipeServerStream CreatePipe()
     {
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream("SavePoint", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
             PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));

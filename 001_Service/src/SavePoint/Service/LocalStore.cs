@@ -57,7 +57,7 @@ public sealed class LocalStore
     {
         if (!File.Exists(SettingsPath))
         {
-            var initial = AgePresets.For(AgeGroup.UpperElementary);
+            var initial = AgePresets.For(AgeGroup.Elementary456);
             WriteAtomic(SettingsPath, SettingsJson.Serialize(initial));
             _log.LogInformation("설정 파일이 없어 기본값(초등 고학년)으로 만들었습니다: {Path}", SettingsPath);
             return initial;
