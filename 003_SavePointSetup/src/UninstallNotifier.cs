@@ -77,6 +77,9 @@ public static class UninstallNotifier
                 return false;
             }
 
+            // 서버가 리프레시 토큰을 새로 바꿔 주므로 저장해 둔다 — 옛 토큰은 더는 쓸 수 없다.
+            Pairing.SaveDeviceToken(resolvedDataDir, new DeviceToken(token.UserId, tokenDoc.RootElement.GetProperty("refresh_token").GetString()!));
+
             // 2. 내 단말기 ID (device-id) 조회
             var devUrl = config.ServerUrl.TrimEnd('/') + "/rest/v1/devices?select=id&device_user_id=eq." + Uri.EscapeDataString(token.UserId);
             using var devReq = new HttpRequestMessage(HttpMethod.Get, devUrl);
