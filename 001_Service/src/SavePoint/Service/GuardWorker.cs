@@ -80,12 +80,7 @@ public sealed class GuardWorker : BackgroundService
         finally
         {
             _hub.MessageReceived -= OnMessage;
-            lock (_gate)
-            {
-                _unsavedActivity.AddRange(_aggregator.Flush(_clock.Now(Environment.TickCount64)));
-                _store.AppendActivity(_unsavedActivity.ToList());
-                _unsavedActivity.Clear();
-            }
+            SaveActivity(flush: true);
         }
     }
 
@@ -208,12 +203,22 @@ public sealed class GuardWorker : BackgroundService
         _store.SaveState(_state, now);
         if (now - _lastFlush >= TimeSpan.FromSeconds(_options.ActivityFlushSeconds))
         {
-            lock (_gate)
-            {
-                _store.AppendActivity(_unsavedActivity.ToList());
-                _unsavedActivity.Clear();
-            }
+            SaveActivity(flush: false);
             _lastFlush = now;
+        }
+    }
+
+    /// <summary>묶인 활동 기억 줄을 파일에 덧붙인다. flush면 지금 열려 있는 줄까지 닫는다(서비스 멈출 때).</summary>
+    private void SaveActivity(bool flush)
+    {
+        lock (_gate)
+        {
+            if (flush)
+            {
+                _unsavedActivity.AddRange(_aggregator.Flush(_clock.Now(Environment.TickCount64)));
+            }
+            _store.AppendActivity(_unsavedActivity.ToList());
+            _unsavedActivity.Clear();
         }
     }
 
