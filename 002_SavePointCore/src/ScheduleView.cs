@@ -44,15 +44,16 @@ public static class ScheduleView
         var today = DateOnly.FromDateTime(now.DateTime);
         var items = new List<ScheduleItem>();
 
-        foreach (var r in settings.Rules)
+        // 어제 저녁에 시작한 밤샘 규칙은 오늘 새벽까지 이어지므로 어제 것도 본다.
+        foreach (var (r, date) in settings.Rules.SelectMany(r => new[] { (r, today.AddDays(-1)), (r, today) }))
         {
-            if (!r.Enabled || r.Kind != RuleKind.Schedule || !ScheduleEngine.DoesRuleApplyOnDate(r.Days, today))
+            if (!r.Enabled || r.Kind != RuleKind.Schedule || !ScheduleEngine.DoesRuleApplyOnDate(r.Days, date))
             {
                 continue;
             }
 
-            var endDate = r.Start > r.End ? today.AddDays(1) : today;
-            var start = new DateTimeOffset(today, r.Start, now.Offset);
+            var endDate = r.Start > r.End ? date.AddDays(1) : date;
+            var start = new DateTimeOffset(date, r.Start, now.Offset);
             var end = new DateTimeOffset(endDate, r.End, now.Offset);
             if (end <= now)
             {

@@ -174,9 +174,9 @@ public static class Pairing
                         return 0;
                     }
                 }
-                catch (HttpRequestException)
+                catch (HttpRequestException) when (string.IsNullOrEmpty(accessToken))
                 {
-                    // 만료 토큰 → 익명 재가입으로 폴백
+                    // 만료 토큰 → 익명 재가입으로 폴백 (새로 고친 뒤의 연결 확인 실패는 서버 오류로 끝낸다)
                     existingToken = null;
                     userId = string.Empty;
                     accessToken = string.Empty;
@@ -242,7 +242,8 @@ public static class Pairing
 
         var qrBytes = GenerateQrCodePng(pairingUrl);
         using var qrStream = new MemoryStream(qrBytes);
-        using var qrImage = new System.Drawing.Bitmap(System.Drawing.Image.FromStream(qrStream));
+        using var qrSource = System.Drawing.Image.FromStream(qrStream);
+        using var qrImage = new System.Drawing.Bitmap(qrSource);
 
         using var window = new QrWindow(qrImage, effectiveTimeout);
         using var cts = new System.Threading.CancellationTokenSource();

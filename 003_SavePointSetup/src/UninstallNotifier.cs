@@ -51,7 +51,8 @@ public static class UninstallNotifier
 
             var reqTimeout = timeout ?? TimeSpan.FromSeconds(5);
             using var cts = new CancellationTokenSource(reqTimeout);
-            var client = httpClient ?? new HttpClient { Timeout = reqTimeout };
+            using var ownedClient = httpClient is null ? new HttpClient { Timeout = reqTimeout } : null;
+            var client = httpClient ?? ownedClient!;
 
             // 1. 리프레시 토큰으로 액세스 토큰 획득
             var tokenUrl = config.ServerUrl.TrimEnd('/') + "/auth/v1/token?grant_type=refresh_token";

@@ -83,6 +83,12 @@ public sealed class SetupTests : IDisposable
         Assert.Equal(0, Pair(server));
         Assert.Equal("POST /auth/v1/token?grant_type=refresh_token {\"refresh_token\":\"ref1\"}", server.Calls[0]);
         Assert.Equal("ref2", Pairing.LoadDeviceToken(_dir)!.RefreshToken);
+
+        // 새로 고친 뒤 연결 확인만 잠깐 실패하면 서버 오류로 끝나고, 부모와 이어진 계정은 그대로 둔다.
+        var flaky = new FakeServer(call => call.StartsWith("GET /rest/v1/devices") ? (HttpStatusCode.BadGateway, "") : Linked(call, true));
+        Assert.Equal(1, Pair(flaky));
+        Assert.DoesNotContain(flaky.Calls, call => call.StartsWith("POST /auth/v1/signup"));
+        Assert.Equal(new DeviceToken("user-1", "ref2"), Pairing.LoadDeviceToken(_dir));
     }
 
     [Fact]

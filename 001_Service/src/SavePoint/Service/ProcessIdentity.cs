@@ -32,7 +32,7 @@ public sealed record ProcessIdentity(string ExeName, string? OriginalFilename, s
             var info = FileVersionInfo.GetVersionInfo(path);
             original = info.OriginalFilename;
             internalName = info.InternalName;
-            try { signer = X509Certificate.CreateFromSignedFile(path).Subject; }
+            try { using var cert = X509Certificate.CreateFromSignedFile(path); signer = cert.Subject; }
             catch (System.Security.Cryptography.CryptographicException) { }
         }
         var identity = new ProcessIdentity(p.ProcessName + ".exe", original, internalName, signer);
