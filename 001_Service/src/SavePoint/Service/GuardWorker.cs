@@ -138,7 +138,8 @@ public sealed class GuardWorker : BackgroundService
             _log.LogInformation("새 설정을 적용했습니다");
         }
 
-        var last = _lastSample;
+        (AgentSample Sample, string? GameId)? last;
+        lock (_gate) last = _lastSample; // 샘플과 게임 ID가 한 쌍으로 읽히도록
         var active = last is not null && _hub.LastSampleTicksMs is { } sampleTicks && ticks - sampleTicks <= ActiveSampleMs;
         var gameId = active ? last!.Value.GameId : null;
 
