@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SavePoint.Core;
 
 namespace SavePoint.Core;
 
@@ -37,11 +36,10 @@ public sealed class GameCatalog
                 continue;
             }
 
-            var kind = ParseKind(rawEntry.Kind);
             entries.Add(new GameEntry(
                 Id: rawEntry.Id,
                 NameKo: rawEntry.NameKo ?? string.Empty,
-                Kind: kind,
+                Kind: ParseKind(rawEntry.Kind),
                 ExeNames: rawEntry.ExeNames ?? new List<string>(),
                 AmbiguousExeNames: rawEntry.AmbiguousExeNames ?? new List<string>(),
                 SignerHint: rawEntry.SignerHint ?? string.Empty,

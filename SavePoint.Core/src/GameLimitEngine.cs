@@ -16,7 +16,7 @@ public static class GameLimitEngine
         }
 
         var today = DateOnly.FromDateTime(now.DateTime);
-        var entry = DayState.ForDate(state, today);
+        var todayState = DayState.ForDate(state, today);
         var limit = FindGameLimit(s.GameLimits, gameId);
 
         if (limit is null)
@@ -29,7 +29,7 @@ public static class GameLimitEngine
             return new GameDecision(false, GameBlockReason.GameBlocked, null);
         }
 
-        var usedForGame = GetGameUsedSeconds(entry.GameUsedSeconds, gameId);
+        var usedForGame = GetGameUsedSeconds(todayState.GameUsedSeconds, gameId);
         var limitSec = limit.DailyMinutes * 60;
         var gameRemainingSec = limitSec - usedForGame;
         if (gameRemainingSec <= 0)

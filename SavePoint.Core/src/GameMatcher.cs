@@ -1,5 +1,3 @@
-using SavePoint.Core;
-
 namespace SavePoint.Core;
 
 public record ProcessInfo(
@@ -28,13 +26,12 @@ public static class GameMatcher
                 continue;
             }
 
-            var manifest = name;
-            if (manifest.EndsWith(".mui", StringComparison.OrdinalIgnoreCase))
+            var exe = name;
+            if (exe.EndsWith(".mui", StringComparison.OrdinalIgnoreCase))
             {
-                manifest = manifest[..^4];
+                exe = exe[..^4];
             }
 
-            var exe = manifest;
             if (!exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             {
                 exe += ".exe";

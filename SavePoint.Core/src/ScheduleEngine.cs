@@ -96,24 +96,24 @@ public static class ScheduleEngine
             return new Decision(true, LockReason.DailyLimitUsed, null, null);
         }
 
-        var locked = TimeSpan.FromSeconds(remaining);
+        var untilLock = TimeSpan.FromSeconds(remaining);
 
-        if (untilWindowEnd is { } we && we < locked)
+        if (untilWindowEnd is { } we && we < untilLock)
         {
-            locked = we;
+            untilLock = we;
         }
 
-        if (untilNextWindow is { } nw && nw < locked)
+        if (untilNextWindow is { } nw && nw < untilLock)
         {
-            locked = nw;
+            untilLock = nw;
         }
 
-        if (untilUnlockEnd is { } bw && bw < locked)
+        if (untilUnlockEnd is { } bw && bw < untilLock)
         {
-            locked = bw;
+            untilLock = bw;
         }
 
-        return new Decision(false, LockReason.None, locked, null);
+        return new Decision(false, LockReason.None, untilLock, null);
     }
 
     private static bool HasApplicableAllowRuleToday(
