@@ -76,7 +76,7 @@ public sealed class AgentHub : BackgroundService
     private static NamedPipeServerStream CreatePipe()
     {
         if (!OperatingSystem.IsWindows())
-            return new NamedPipeServerStream("SavePoint", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            return new NamedPipeServerStream(IpcPipe.Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
@@ -87,7 +87,7 @@ public sealed class AgentHub : BackgroundService
             PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl,
             System.Security.AccessControl.AccessControlType.Allow));
-        return NamedPipeServerStreamAcl.Create("SavePoint", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+        return NamedPipeServerStreamAcl.Create(IpcPipe.Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
     }
 
@@ -126,7 +126,7 @@ public sealed class AgentHub : BackgroundService
             finally
             {
                 _clients.TryRemove(id, out _);
-                _clientSessions.TryRemove(id, out int session2);
+                _clientSessions.TryRemove(id, out _);
                 await writer.DisposeAsync();
                 _log.LogInformation("Agent {Id} 연결 끊김", id);
             }
