@@ -246,18 +246,18 @@ public static class Pairing
         using var qrImage = new System.Drawing.Bitmap(qrSource);
 
         using var window = new QrWindow(qrImage, effectiveTimeout);
-        using var cts = new System.Threading.CancellationTokenSource();
+        using var cts = new CancellationTokenSource();
         var ct = cts.Token;
 
-        var pollTask = System.Threading.Tasks.Task.Run(async () =>
+        var pollTask = Task.Run(async () =>
         {
             while (!ct.IsCancellationRequested && DateTimeOffset.UtcNow < deadline)
             {
                 try
                 {
-                    await System.Threading.Tasks.Task.Delay(effectivePoll, ct);
+                    await Task.Delay(effectivePoll, ct);
                 }
-                catch (System.OperationCanceledException)
+                catch (OperationCanceledException)
                 {
                     return;
                 }
@@ -272,14 +272,14 @@ public static class Pairing
                         return;
                     }
                 }
-                catch (System.Net.Http.HttpRequestException ex)
+                catch (HttpRequestException ex)
                 {
                     // 일시적인 서버 오류는 무시 — 콘솔에만 기록
-                    System.Console.WriteLine($"[경고] 연결 확인 중 일시적 서버 오류: {ex.Message}");
+                    Console.WriteLine($"[경고] 연결 확인 중 일시적 서버 오류: {ex.Message}");
                 }
-                catch (System.Exception ex) when (ex is not System.OperationCanceledException)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    System.Console.WriteLine($"[경고] 연결 확인 중 예외: {ex.Message}");
+                    Console.WriteLine($"[경고] 연결 확인 중 예외: {ex.Message}");
                 }
             }
         });
@@ -294,29 +294,29 @@ public static class Pairing
             else
             {
                 // 현재 스레드가 이미 STA면 추가 스레드 없이 바로 실행
-                if (System.Threading.Thread.CurrentThread.GetApartmentState() == System.Threading.ApartmentState.STA)
+                if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
                 {
                     try
                     {
-                        System.Windows.Forms.Application.EnableVisualStyles();
-                        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+                        Application.EnableVisualStyles();
+                        Application.SetCompatibleTextRenderingDefault(false);
                     }
                     catch { /* 무시 */ }
-                    System.Windows.Forms.Application.Run(window);
+                    Application.Run(window);
                 }
                 else
                 {
-                    var uiThread = new System.Threading.Thread(() =>
+                    var uiThread = new Thread(() =>
                     {
                         try
                         {
-                            System.Windows.Forms.Application.EnableVisualStyles();
-                            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+                            Application.EnableVisualStyles();
+                            Application.SetCompatibleTextRenderingDefault(false);
                         }
                         catch { /* 무시 */ }
-                        System.Windows.Forms.Application.Run(window);
+                        Application.Run(window);
                     });
-                    uiThread.SetApartmentState(System.Threading.ApartmentState.STA);
+                    uiThread.SetApartmentState(ApartmentState.STA);
                     uiThread.Start();
                     uiThread.Join();
                 }
@@ -349,16 +349,16 @@ public static class Pairing
             // 사용자가 창을 닫아 취소했거나 타임아웃이 된 경우에만 MessageBox를 띄웁니다.
             try
             {
-                System.Windows.Forms.MessageBox.Show(
+                MessageBox.Show(
                     "아직 부모님 폰과 연결되지 않아 시간 관리가 꺼져 있어요. 시작 메뉴의 '세이브포인트 폰 연결'로 다시 연결할 수 있어요.",
                     "세이브포인트",
-                    System.Windows.Forms.MessageBoxButtons.OK,
-                    System.Windows.Forms.MessageBoxIcon.Information);
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information);
             }
             catch { /* MessageBox 실패 무시 */ }
         }
 
-        _ = window.IsTimedOut; // 타임아웃/취소 공통 메시지
+        // 타임아웃/취소 공통 메시지
         Console.WriteLine("아직 연결되지 않아 시간 관리가 꺼져 있어요. SavePoint.Setup.exe pair로 연결해 주세요");
         return 2;
     }
@@ -374,7 +374,7 @@ public static class Pairing
 
         for (var i = 0; i < 10; i++)
         {
-            System.Threading.Thread.Sleep(1000);
+            Thread.Sleep(1000);
             var query = ProcessRunner.Run("sc.exe", "query SavePoint");
             if (query.StandardOutput.Contains("STOPPED") || !query.Success)
             {

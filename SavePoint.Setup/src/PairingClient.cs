@@ -19,23 +19,23 @@ public class PairingClient
     /// </summary>
     public PairingClient(HttpClient? httpClient = null)
     {
-        _httpClient = httpClient ?? new HttpClient { Timeout = System.TimeSpan.FromSeconds(15) };
+        _httpClient = httpClient ?? new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
     }
 
     /// <summary>
     /// 폰에서 스캔할 연결 URL을 생성합니다.
-    /// parentAppUrl이 비어 있거나 유효하지 않으면 <see cref="System.InvalidOperationException"/>을 던집니다.
+    /// parentAppUrl이 비어 있거나 유효하지 않으면 <see cref="InvalidOperationException"/>을 던집니다.
     /// </summary>
     /// <param name="parentAppUrl">부모 앱의 기준 주소.</param>
     /// <param name="code">발급된 연결 코드.</param>
     /// <returns>폰에서 스캔할 최종 URL.</returns>
-    /// <exception cref="System.InvalidOperationException">parentAppUrl 미설정 시.</exception>
+    /// <exception cref="InvalidOperationException">parentAppUrl 미설정 시.</exception>
     public static string FormatPairingUrl(string parentAppUrl, string code)
     {
-        if (!System.Uri.TryCreate(parentAppUrl, System.UriKind.Absolute, out var uri) ||
-            (uri.Scheme != System.Uri.UriSchemeHttps && uri.Scheme != System.Uri.UriSchemeHttp))
+        if (!Uri.TryCreate(parentAppUrl, UriKind.Absolute, out var uri) ||
+            (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
         {
-            throw new System.InvalidOperationException("부모 앱 주소(ParentAppUrl)가 설정되지 않았습니다.");
+            throw new InvalidOperationException("부모 앱 주소(ParentAppUrl)가 설정되지 않았습니다.");
         }
 
         return parentAppUrl.TrimEnd('/') + "#pair=" + code;
@@ -129,7 +129,7 @@ public class PairingClient
         var code = JsonSerializer.Deserialize<string>(raw) ?? string.Empty;
         if (string.IsNullOrWhiteSpace(code))
         {
-            throw new System.InvalidOperationException("연결 코드를 발급받지 못했습니다.");
+            throw new InvalidOperationException("연결 코드를 발급받지 못했습니다.");
         }
 
         return code;
@@ -145,7 +145,7 @@ public class PairingClient
         // userId는 UUID 문자열. 특수 문자 없으나 방어적으로 escape한다.
         var url = serverUrl.TrimEnd('/') +
                   "/rest/v1/devices?select=id,nickname&device_user_id=eq." +
-                  System.Uri.EscapeDataString(userId);
+                  Uri.EscapeDataString(userId);
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.Add("apikey", anonKey);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);

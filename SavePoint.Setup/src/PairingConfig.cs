@@ -32,7 +32,7 @@ public record PairingConfig(
     {
         var settingsPath = appSettingsPath
             ?? Path.Combine(
-                System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
+                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                 "SavePoint",
                 "appsettings.json");
 
@@ -56,7 +56,7 @@ public record PairingConfig(
                 return config.IsValid ? config : null;
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // 파싱 오류는 config 없음으로 간주하고 null 반환
         }
